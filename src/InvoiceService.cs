@@ -45,7 +45,7 @@ namespace InvoiceService
             BackgroundJobServerOptions serverOption = new BackgroundJobServerOptions();
             serverOption.ServerName = "DatabaseConnection";
             JobStorage.Current = connectionStringStorage;
-            _server = new BackgroundJobServer();
+            _server = new BackgroundJobServer(serverOption);
             // Cron "0 7/6 * * *": on the hour at 07:00, 13:00 and 19:00 each day.
             RecurringJob.AddOrUpdate(() => RunBackground(), "0 7/6 * * *");
         }
@@ -132,7 +132,7 @@ namespace InvoiceService
                         {
                             using (WebClient client = new WebClient())
                             {
-                                var attachmentResponse = client.DownloadString("https://attachments.example:8085/HerokuCommonAPI/getAttachmentDocuments?attachmentId=" + obj.attachmentId);
+                                var attachmentResponse = client.DownloadString(ConfigurationManager.AppSettings["ATTACHMENTURL"] + "/HerokuCommonAPI/getAttachmentDocuments?attachmentId=" + obj.attachmentId);
                                 Attachments attachmentObject = JsonConvert.DeserializeObject<Attachments>(attachmentResponse);
                                 // Only the first attachment is saved, with flag UPDATE_ATTC, after
                                 // the record row. Any further attachments are ignored.
