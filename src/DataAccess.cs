@@ -30,8 +30,8 @@ namespace InvoiceService
                 }
                 finally
                 {
-                    // The connection is closed here only when it is still open.
-                    if (dbCommand.Connection.State == ConnectionState.Open)
+                    // The connection is closed here only when the command got one and it is still open.
+                    if (dbCommand.Connection != null && dbCommand.Connection.State == ConnectionState.Open)
                     {
                         dbCommand.Connection.Close();
                         dbCommand.Connection.Dispose();

@@ -38,8 +38,8 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data.Sql
             DataSet dataSet = new DataSet();
             using (SqlConnection connection = new SqlConnection(this.connectionString))
             {
-                command.Connection = connection;
                 connection.Open();
+                command.Connection = connection;
                 new SqlDataAdapter((SqlCommand)command).Fill(dataSet);
             }
             return dataSet;

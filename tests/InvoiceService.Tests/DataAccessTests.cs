@@ -1,5 +1,6 @@
 using System.Data;
 using System.Data.Common;
+using System.Data.SqlClient;
 using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -27,6 +28,11 @@ namespace InvoiceService.Tests
                 Assert.Equal("{\"@BookingId\":\"B-1\",\"@Active\":\"True\",\"@ChequeNo\":null}",
                     call["parameters"].ToString(Formatting.None));
             }
+
+            // With the database gone, its own error comes through.
+            SqlConnection.ClearAllPools();
+            DbCommand unsent = null;
+            Assert.Throws<SqlException>(() => new DataAccess().GetDataSet("usp_Invoice", ref unsent));
         }
     }
 }
