@@ -239,7 +239,11 @@ namespace InvoiceService
                 {
                     // Reads the server's error body, when there is one, into the log before
                     // rethrowing.
-                    string errorMessage = ex.Response != null ? new StreamReader(ex.Response.GetResponseStream()).ReadToEnd() : "";
+                    string errorMessage = "";
+                    if (ex.Response != null)
+                        using (WebResponse errorResponse = ex.Response)
+                        using (StreamReader reader = new StreamReader(errorResponse.GetResponseStream()))
+                            errorMessage = reader.ReadToEnd();
                     Log("HTTP Error: " + ex.Message, errorMessage);
 
                     throw;
