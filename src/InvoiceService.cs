@@ -167,10 +167,8 @@ namespace InvoiceService
                 Log("Logger", "===========================================================================");
                 Log("", "");
 
-                date = Convert.ToDateTime(fromDateTime);
                 // Advances exactly one day. The time of day stays 00:00:00.
-                var newDate = date.AddDays(1).ToString("yyyy-MM-dd HH:mm:ss");
-                fromDateTime = newDate;
+                fromDateTime = date.AddDays(1).ToString("yyyy-MM-dd HH:mm:ss");
             }
             
 
@@ -197,8 +195,7 @@ namespace InvoiceService
 
         private string getLogFileName()
         {
-            string readText = "LOG_" + DateTime.Now.ToString("yyyy_MM_dd") + ".txt";
-            return readText;
+            return "LOG_" + DateTime.Now.ToString("yyyy_MM_dd") + ".txt";
         }
 
         private string getLogText(string type)
@@ -218,8 +215,7 @@ namespace InvoiceService
         /// </summary>
         private string sendRequest(string body, string url)
         {
-            bool isValid = IsValidJson(body);
-            if (!isValid)
+            if (!IsValidJson(body))
             {
                 Log("Invalid JSON format!", body);
             }
@@ -232,8 +228,7 @@ namespace InvoiceService
                     client.Headers[HttpRequestHeader.Authorization] = "Bearer " + getToken();
                     Log("Sending request to ", url);
                     Log("Request Body: ", body);
-                    string response = client.UploadString(url, "POST", body);
-                    return response;
+                    return client.UploadString(url, "POST", body);
                 }
                 catch (WebException ex)
                 {
@@ -255,7 +250,7 @@ namespace InvoiceService
         {
             try
             {
-                JObject obj = JObject.Parse(str);
+                JObject.Parse(str);
                 return true;
             }
             catch
@@ -282,10 +277,7 @@ namespace InvoiceService
                 byte[] responsebyte = client.UploadValues(uri, k);
                 string responsebody = Encoding.UTF8.GetString(responsebyte);
                 JavaScriptSerializer js = new JavaScriptSerializer();
-                object RetObject = js.DeserializeObject(responsebody);
-                Dictionary<string, object> dictionary =
-                    new Dictionary<string, object>();
-                dictionary = (Dictionary<string, Object>)RetObject;
+                Dictionary<string, object> dictionary = (Dictionary<string, object>)js.DeserializeObject(responsebody);
                 return dictionary["access_token"].ToString();
             }
         }
