@@ -41,10 +41,10 @@ namespace InvoiceService
         protected override void OnStart(string[] args)
         {
             // Hangfire job state is stored in the same database that receives the invoices.
-            var connectionStringStorage = new SqlServerStorage(ConfigurationManager.ConnectionStrings["godrejcpmsConnectionString"].ToString());
+            var sqlServerStorage = new SqlServerStorage(ConfigurationManager.ConnectionStrings["godrejcpmsConnectionString"].ToString());
             BackgroundJobServerOptions serverOption = new BackgroundJobServerOptions();
             serverOption.ServerName = "DatabaseConnection";
-            JobStorage.Current = connectionStringStorage;
+            JobStorage.Current = sqlServerStorage;
             _server = new BackgroundJobServer(serverOption);
             // Cron "0 7/6 * * *": on the hour at 07:00, 13:00 and 19:00 each day.
             RecurringJob.AddOrUpdate(() => RunBackground(), "0 7/6 * * *");
@@ -70,14 +70,14 @@ namespace InvoiceService
             {
 
                 var date = Convert.ToDateTime(fromDateTime);
-                string FromDateTime = date.AddDays(-1).ToString("yyyy-MM-dd HH:mm:ss");
+                string windowStartDateTime = date.AddDays(-1).ToString("yyyy-MM-dd HH:mm:ss");
 
-                Log("Logger", "Fetching data from " + DateTime.Parse(FromDateTime).ToString("yyyy/MM/dd h:mm tt") + " to " + DateTime.Parse(fromDateTime).ToString("yyyy/MM/dd h:mm tt"));
+                Log("Logger", "Fetching data from " + DateTime.Parse(windowStartDateTime).ToString("yyyy/MM/dd h:mm tt") + " to " + DateTime.Parse(fromDateTime).ToString("yyyy/MM/dd h:mm tt"));
 
                 //API Request Body
                 Body body = new Body
                 {
-                    fromDate = FromDateTime,
+                    fromDate = windowStartDateTime,
                     toDate =fromDateTime,
                 };
 
@@ -268,13 +268,13 @@ namespace InvoiceService
         {
             using (WebClient client = new WebClient())
             {
-                NameValueCollection k = new NameValueCollection();
-                k.Add("param1", "");
+                NameValueCollection formValues = new NameValueCollection();
+                formValues.Add("param1", "");
                 // This sets TLS 1.2 for the whole process, and it is set before the token call.
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                 Uri uri = new Uri(ConfigurationManager.AppSettings["SFDCURL"] + ConfigurationManager.AppSettings["GRANTSERVICE"] + "&client_id=" + ConfigurationManager.AppSettings["CLIENTID"] + "&client_secret=" + ConfigurationManager.AppSettings["CLIENTSECRET"]
                     + "&username=" + ConfigurationManager.AppSettings["USERNAME"] + "&password=" + ConfigurationManager.AppSettings["Password"], UriKind.Absolute);
-                byte[] responsebyte = client.UploadValues(uri, k);
+                byte[] responsebyte = client.UploadValues(uri, formValues);
                 string responsebody = Encoding.UTF8.GetString(responsebyte);
                 JavaScriptSerializer js = new JavaScriptSerializer();
                 Dictionary<string, object> dictionary = (Dictionary<string, object>)js.DeserializeObject(responsebody);

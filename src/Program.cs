@@ -11,8 +11,8 @@ namespace InvoiceService
         {
             // Runs one pass directly instead of through ServiceBase.Run, so OnStart and the
             // schedule are never used.
-            InvoiceService service1 = new InvoiceService();
-            service1.RunBackground();
+            InvoiceService service = new InvoiceService();
+            service.RunBackground();
         }
     }
 }
